@@ -6,8 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-using Ixvera.Proglibs.Dus;
-
 namespace Ixvera.Proglibs.Ipc2
 {
   /// <summary>
