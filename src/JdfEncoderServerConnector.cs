@@ -102,7 +102,7 @@ namespace Ixvera.IFace.Jdfencoderi
 
       // WARNING: Associativity must be maintained between all proxies that are alive at the same time and the associated TCP connection.
       // So, the connection of the server instance proxy shall not go out of scope before any child proxy of the server instance is destructed.
-      var returnValue0 = JdfEncoderServerMarshaller.Decode(recData.Reader, ch, brokers);
+      var returnValue = JdfEncoderServerMarshaller.Decode(recData.Reader, ch, brokers);
 
       // Unmarshall the server version
       var serverProtocolVersion = StringMarshaller.Decode(recData.Reader, ch);
@@ -115,7 +115,7 @@ namespace Ixvera.IFace.Jdfencoderi
         "Server version differs from client version (" + serverProtocolVersion + " != " + CLIENT_VERSION + ")",
         "DUS");
 
-      return returnValue0;
+      return returnValue;
     }
 
     /// <summary>
